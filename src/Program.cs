@@ -180,7 +180,7 @@ internal static class Program
         }
     }
 
-    private static bool LooksLikeUrl(string? value)
+    internal static bool LooksLikeUrl(string? value)
     {
         if (string.IsNullOrWhiteSpace(value)) return false;
         // Any whitespace disqualifies the value, so search phrases are never taken for URLs.
@@ -497,7 +497,7 @@ internal static class Program
         return 0;
     }
 
-    private static string? HostOf(string? url)
+    internal static string? HostOf(string? url)
     {
         if (url is null) return null;
         // Same scheme defaulting as LooksLikeUrl, so a bare address-bar host compares against
