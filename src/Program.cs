@@ -390,8 +390,8 @@ internal static class Program
             text = reader.ReadToEnd();
         }
 
-        // Manual is allowed only for composer-rescue targets, and only after the rescue below
-        // actually succeeds.
+        // Manual is allowed only for composer-rescue targets, and only once the focus is editable,
+        // either already or after the rescue below succeeds.
         bool rescuable = strategy == "manual"
             && targetApp is not null
             && ComposerRescueExes.Contains(targetApp);
@@ -447,9 +447,9 @@ internal static class Program
             rescued = TryRescueComposer(NativeMethods.GetForegroundWindow());
         }
 
-        // For manual, a failed rescue is final. Auto and clipboard carry on to the text-capability
-        // check.
-        if (rescuable && !rescued)
+        // For manual, a failed rescue is final. A skipped one is not, as the focus was already
+        // editable. Auto and clipboard carry on to the text-capability check.
+        if (rescuable && !rescued && !FocusedIsEditable())
             return InjectFail("no focused text field", front, activated);
 
         // This is checked after any raise or rescue, so it sees the focus as it will be at paste
