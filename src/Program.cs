@@ -933,12 +933,12 @@ internal static class Program
                     // The text format plus three 4-byte zero streams make up the whole data
                     // object. No other formats are offered to the target.
                     dataObj.SetData(System.Windows.DataFormats.UnicodeText, text);
-                    var fallback = BitConverter.GetBytes(0);
-                    dataObj.SetData("CanIncludeInClipboardHistory", new MemoryStream(fallback));
-                    dataObj.SetData("CanUploadToCloudClipboard", new MemoryStream(fallback));
+                    var zeroBytes = BitConverter.GetBytes(0);
+                    dataObj.SetData("CanIncludeInClipboardHistory", new MemoryStream(zeroBytes));
+                    dataObj.SetData("CanUploadToCloudClipboard", new MemoryStream(zeroBytes));
                     dataObj.SetData(
                         "ExcludeClipboardContentFromMonitorProcessing",
-                        new MemoryStream(fallback));
+                        new MemoryStream(zeroBytes));
                     // copy:true keeps the content on the clipboard after this
                     // short-lived process exits.
                     System.Windows.Clipboard.SetDataObject(dataObj, copy: true);
