@@ -1018,7 +1018,7 @@ readonly struct FocusedFieldInfo
         editable = Editable,
         hasExistingText = HasExistingText,
         bounds = Bounds is { } b
-            ? (object)new { x = b.X, y = b.Y, width = b.Width, height = b.Height }
+            ? new { x = b.X, y = b.Y, width = b.Width, height = b.Height }
             : null,
     };
 }
