@@ -441,15 +441,16 @@ internal static class Program
         bool rescued = false;
         // The rescue runs for any strategy on these targets, but only when the focused element is
         // not already editable. That way an existing focus is never moved.
-        if (targetApp is not null && ComposerRescueExes.Contains(targetApp)
-            && !FocusedIsEditable())
+        bool needsRescue = targetApp is not null && ComposerRescueExes.Contains(targetApp)
+            && !FocusedIsEditable();
+        if (needsRescue)
         {
             rescued = TryRescueComposer(NativeMethods.GetForegroundWindow());
         }
 
         // For manual, a failed rescue is final. A skipped one is not, as the focus was already
         // editable. Auto and clipboard carry on to the text-capability check.
-        if (rescuable && !rescued && !FocusedIsEditable())
+        if (rescuable && needsRescue && !rescued)
             return InjectFail("no focused text field", front, activated);
 
         // This is checked after any raise or rescue, so it sees the focus as it will be at paste
